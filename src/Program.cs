@@ -69,7 +69,7 @@ internal static class Quake4Setup
         }
         catch (Exception ex) { return Finish("Could not unpack: " + ex.Message, 1, passthrough); }
 
-        string setup = Path.Combine(dir, "setup.ps1");
+        string setup = Path.Combine(Path.GetFullPath(dir), "setup.ps1");
         // -NoProfile keeps user profile scripts out, and Bypass lets the unpacked script run under
         // any local execution policy.
         string args2 = "-NoProfile -ExecutionPolicy Bypass -File \"" + setup + "\"";

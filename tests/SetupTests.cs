@@ -45,7 +45,7 @@ public class SetupTests
         Assert.Contains("No ISO or default.xex found: missing.xex", output);
         string game = Path.Combine(work, "default.xex");
         File.WriteAllText(game, "");
-        Assert.Equal(0, Run(out output, "--dir", work + "/game", game, "-NoPause"));
+        Assert.Equal(0, Run(out output, "--dir", "game", game, "-NoPause"));
         Assert.True(File.Exists(Path.Combine(work, "game/setup.ps1")));
         Assert.Contains("Running in " + work + "/game", output);
         Assert.Contains("Arguments: " + game + " -NoPause", output);
