@@ -6,14 +6,15 @@ using Xunit;
 // Starts the built launcher as a user does: mono Setup.exe ARGS, input redirected, in a fresh folder.
 public class SetupTests
 {
-    private static readonly string Stubs = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../stubs"));
-    private static readonly string Tools = Path.Combine(Environment.GetEnvironmentVariable("HOME"), ".dotnet/tools");
+    private static readonly string WithStubs = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../stubs")) + ":"
+        + Path.Combine(Environment.GetEnvironmentVariable("HOME"), ".dotnet/tools") + ":/usr/bin:/bin";
     private readonly string work = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
 
     private Process Start(string path, params string[] args)
     {
         Directory.CreateDirectory(work);
-        ProcessStartInfo psi = new ProcessStartInfo("mono", "\"" + Path.Combine(AppContext.BaseDirectory, "Setup.exe") + "\" \"" + string.Join("\" \"", args) + "\"");
+        ProcessStartInfo psi = new ProcessStartInfo("mono", "\"" + Path.Combine(AppContext.BaseDirectory, "Setup.exe") + "\"");
+        foreach (string a in args) psi.Arguments += " \"" + a + "\"";
         psi.UseShellExecute = false;
         psi.RedirectStandardInput = true;
         psi.RedirectStandardOutput = true;
@@ -24,7 +25,7 @@ public class SetupTests
 
     private int Run(out string output, params string[] args)
     {
-        return Run(Stubs + ":" + Tools + ":/usr/bin:/bin", out output, args);
+        return Run(WithStubs, out output, args);
     }
 
     private int Run(string path, out string output, params string[] args)
@@ -63,7 +64,7 @@ public class SetupTests
     [Fact]
     public void CancelledDialogEndsWithNoFolder()
     {
-        using (Process p = Start(Stubs + ":" + Tools + ":/usr/bin:/bin"))
+        using (Process p = Start(WithStubs))
         {
             Process.Start("xdotool", "search --sync --onlyvisible --name \"Browse For Folder\" key Escape").WaitForExit(60000);
             if (!p.WaitForExit(60000)) p.Kill();
