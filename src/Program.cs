@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 
 // Quake 4 (Xbox 360) for PC - setup launcher.
@@ -74,8 +75,8 @@ internal static class Quake4Setup
         // any local execution policy.
         string args2 = "-NoProfile -ExecutionPolicy Bypass -File \"" + setup + "\"";
         // Each passed-through argument is quoted on its own, with embedded quotes
-        // backslash-escaped.
-        foreach (string p in passthrough) args2 += " \"" + p.Replace("\"", "\\\"") + "\"";
+        // backslash-escaped and the backslashes before a quote or the closing quote doubled.
+        foreach (string p in passthrough) args2 += " \"" + Regex.Replace(Regex.Replace(p, @"(\\*)""", "$1$1\\\""), @"(\\+)$", "$1$1") + "\"";
         Console.WriteLine("Starting the setup...");
 
         ProcessStartInfo psi = new ProcessStartInfo("powershell.exe", args2);

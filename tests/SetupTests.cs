@@ -57,8 +57,9 @@ public class SetupTests
     public void TrailingDirReachesTheScript()
     {
         string output;
-        Run(out output, "--dir", work + "/game", "x.xex", "--dir");
-        Assert.Contains("Arguments: x.xex --dir", output);
+        // The launcher gets C:\Games\, a trailing backslash.
+        Run(out output, "--dir", work + "/game", "x.xex", @"C:\Games\\", "--dir");
+        Assert.Contains(@"Arguments: x.xex C:\Games\ --dir", output);
     }
 
     [Fact]
