@@ -54,17 +54,17 @@ internal static class Quake4Setup
                 string full = Path.GetFullPath(dir);
                 foreach (ZipArchiveEntry e in zip.Entries)
                 {
-                    string out_ = Path.GetFullPath(Path.Combine(full, e.FullName));
+                    string outPath = Path.GetFullPath(Path.Combine(full, e.FullName));
                     // Both sides are full paths, so entries with ".." segments resolve before they
                     // are compared with the target folder.
-                    if (!out_.StartsWith(full, StringComparison.OrdinalIgnoreCase)) continue; // path traversal guard
+                    if (!outPath.StartsWith(full, StringComparison.OrdinalIgnoreCase)) continue; // path traversal guard
                     // An entry with an empty Name is a directory entry, so it creates a folder and
                     // has no file to extract.
-                    if (string.IsNullOrEmpty(e.Name)) { Directory.CreateDirectory(out_); continue; }
-                    Directory.CreateDirectory(Path.GetDirectoryName(out_));
+                    if (string.IsNullOrEmpty(e.Name)) { Directory.CreateDirectory(outPath); continue; }
+                    Directory.CreateDirectory(Path.GetDirectoryName(outPath));
                     // Overwrite is on, so running again into the same folder replaces the files it
                     // unpacked before.
-                    e.ExtractToFile(out_, true);
+                    e.ExtractToFile(outPath, true);
                 }
             }
         }
