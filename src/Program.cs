@@ -73,13 +73,13 @@ internal static class Quake4Setup
         string setup = Path.Combine(Path.GetFullPath(dir), "setup.ps1");
         // -NoProfile keeps user profile scripts out, and Bypass lets the unpacked script run under
         // any local execution policy.
-        string args2 = "-NoProfile -ExecutionPolicy Bypass -File \"" + setup + "\"";
+        string psArgs = "-NoProfile -ExecutionPolicy Bypass -File \"" + setup + "\"";
         // Each passed-through argument is quoted on its own, with embedded quotes
         // backslash-escaped and the backslashes before a quote or the closing quote doubled.
-        foreach (string p in passthrough) args2 += " \"" + Regex.Replace(Regex.Replace(p, @"(\\*)""", "$1$1\\\""), @"(\\+)$", "$1$1") + "\"";
+        foreach (string p in passthrough) psArgs += " \"" + Regex.Replace(Regex.Replace(p, @"(\\*)""", "$1$1\\\""), @"(\\+)$", "$1$1") + "\"";
         Console.WriteLine("Starting the setup...");
 
-        ProcessStartInfo psi = new ProcessStartInfo("powershell.exe", args2);
+        ProcessStartInfo psi = new ProcessStartInfo("powershell.exe", psArgs);
         // UseShellExecute false makes PowerShell run in this same console window.
         psi.UseShellExecute = false;
         psi.WorkingDirectory = dir;
